@@ -899,8 +899,8 @@ namespace Logic
             {
                 // A change flagged for the chunk may lie on its boundary rather than inside the
                 // scanned range, so the bytes next to each end are checked as well.
-                if ((mask & startingByte) != (mask & data[leftStart + 1]))
-                    leftEdgeIndex = leftStart + 1;
+                if ((mask & startingByte) != (mask & data[leftStart]))
+                    leftEdgeIndex = leftStart;
                 else if ((mask & startingByte) != (mask & data[leftEnd - 1]))
                     leftEdgeIndex = leftEnd - 1;
                 else
@@ -950,7 +950,8 @@ namespace Logic
 
             int rightStart = (rightChunkIndex * chunkSize);
             int rightEnd = ((rightChunkIndex + 1) * chunkSize);
-            if (!CheckRegionForRightEdge(startingByte, rightStart, rightEnd, mask, ref rightEdgeIndex))
+            // The scan starts one past the index given, so the chunk's first sample is scanned too.
+            if (!CheckRegionForRightEdge(startingByte, rightStart - 1, rightEnd, mask, ref rightEdgeIndex))
             {
                 if ((mask & startingByte) != (mask & data[rightStart + 1]))
                     rightEdgeIndex = rightStart + 1;
@@ -1001,7 +1002,7 @@ namespace Logic
             int graphByteMask = 0xFF;
 
             //Get byte transitions that aren't aligned with transition chunk boundries
-            GetRenderByteWithMaskPreserved(currentOffset, startOfChunkBlock, ref currentByte, ref graphByteMask);
+            GetRenderByteWithMaskPreserved(currentOffset, Math.Min(startOfChunkBlock, nextOffset), ref currentByte, ref graphByteMask);
 
             //Get all the transition chunks
             for (int i = currentChunk; i <= lastChunk; i++)
@@ -1024,9 +1025,9 @@ namespace Logic
 
         void GetRenderByteWithMaskPreserved(int currentOffset, int nextOffset, ref int currentGraphByte, ref int mask)
         {
-            // Starting from the complement guarantees the first byte differs, so it is always
-            // compared against the display byte.
-            int lastByte = ~data[currentOffset];
+            // No byte equals -1, so the first byte always differs and is compared against the
+            // display byte, and nothing is read when the region is empty.
+            int lastByte = -1;
             while (currentOffset < nextOffset)
             {
                 int curByte = data[currentOffset];

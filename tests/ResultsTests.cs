@@ -1,0 +1,81 @@
+using System.Collections.Generic;
+using System.IO;
+using System.IO.Compression;
+using Logic;
+using Xunit;
+
+namespace Logic.Tests
+{
+    public class ResultsTests
+    {
+        /// <summary>
+        /// Results over the given samples, each 4096-sample chunk deflated alone as the engine does.
+        /// </summary>
+        static AcquisitionResults Results(byte[] samples, int preTriggerSamples, int startingOffset)
+        {
+            List<byte[]> chunks = new List<byte[]>();
+            for (int offset = 0; offset < samples.Length; offset += 4096)
+            {
+                MemoryStream mem = new MemoryStream();
+                using (DeflateStream stream = new DeflateStream(mem, CompressionMode.Compress, true))
+                    stream.Write(samples, offset, 4096);
+                chunks.Add(mem.ToArray());
+            }
+            int postTriggerSamples = samples.Length - startingOffset - preTriggerSamples;
+            return new AcquisitionResults(1000, postTriggerSamples, preTriggerSamples, chunks, 4096, startingOffset);
+        }
+
+        static byte[] Samples(int length, int highFrom, int highTo)
+        {
+            byte[] samples = new byte[length];
+            for (int i = highFrom; i < highTo; i++)
+                samples[i] = 1;
+            return samples;
+        }
+
+        [Fact]
+        public void EdgesAreTheNearestChangedSamples()
+        {
+            int edge = -1;
+            // Inside the starting chunk, and none further on.
+            AcquisitionResults results = Results(Samples(24576, 100, 24576), 0, 0);
+            Assert.True(results.FindNextRightEdge(10, 1, ref edge));
+            Assert.Equal(100, edge);
+            Assert.True(results.FindNextLeftEdge(200, 1, ref edge));
+            Assert.Equal(99, edge);
+            Assert.False(results.FindNextRightEdge(200, 1, ref edge));
+            Assert.False(results.FindNextLeftEdge(50, 1, ref edge));
+            Assert.False(results.FindNextRightEdge(10, 2, ref edge));
+
+            // On the first sample of the chunk after the starting chunk.
+            Assert.True(Results(Samples(24576, 8192, 24576), 0, 0).FindNextRightEdge(5000, 1, ref edge));
+            Assert.Equal(8192, edge);
+            Assert.True(Results(Samples(24576, 8192, 8193), 0, 0).FindNextRightEdge(5000, 1, ref edge));
+            Assert.Equal(8192, edge);
+
+            // Starting on a chunk's first sample, the edge at the end of the chunk before last.
+            byte[] samples = Samples(24576, 8193, 24576);
+            for (int i = 0; i < 4096; i++)
+                samples[i] = 1;
+            Assert.True(Results(samples, 0, 0).FindNextLeftEdge(8192, 1, ref edge));
+            Assert.Equal(4095, edge);
+        }
+
+        [Fact]
+        public void DisplayByteTogglesEachBitThatChangesInTheRegion()
+        {
+            int displayByte = 0;
+            AcquisitionResults results = Results(Samples(24576, 300, 302), 0, 0);
+            results.GetDisplayByteForRegion(100, 200, ref displayByte);
+            Assert.Equal(0, displayByte);
+
+            // Whole chunks: the two edges of the pulse toggle its bit once.
+            results.GetDisplayByteForRegion(0, 8192, ref displayByte);
+            Assert.Equal(1, displayByte);
+
+            displayByte = 0;
+            Results(new byte[24576], 0, 0).GetDisplayByteForRegion(0, 24576, ref displayByte);
+            Assert.Equal(0, displayByte);
+        }
+    }
+}
