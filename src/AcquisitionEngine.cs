@@ -641,7 +641,7 @@ namespace Logic
 
     
     [Serializable()]
-    public class CompressedDataSource
+    public class CompressedDataSource : ISerializable
     {
         private List<byte[]> dataChunks;
         private int chunkSize;
@@ -740,7 +740,7 @@ namespace Logic
     }
 
     [Serializable()]
-    public class AcquisitionResults
+    public class AcquisitionResults : ISerializable
     {
         private int sampleRateHz;
         private int postTriggerSamples;

@@ -1,6 +1,7 @@
 using System.Collections.Generic;
 using System.IO;
 using System.IO.Compression;
+using System.Runtime.Serialization.Formatters.Binary;
 using Logic;
 using Xunit;
 
@@ -76,6 +77,34 @@ namespace Logic.Tests
             displayByte = 0;
             Results(new byte[24576], 0, 0).GetDisplayByteForRegion(0, 24576, ref displayByte);
             Assert.Equal(0, displayByte);
+        }
+
+        [Fact]
+        public void SavedResultsReloadTheSame()
+        {
+            byte[] samples = new byte[6 * 4096];
+            for (int i = 0; i < samples.Length; i++)
+                samples[i] = (byte)(i / 700);
+            AcquisitionResults results = Results(samples, 5000, 100);
+            results.PreRender();
+            results.PreRender();
+
+            MemoryStream file = new MemoryStream();
+            BinaryFormatter formatter = new BinaryFormatter();
+            formatter.Serialize(file, results);
+            file.Position = 0;
+            AcquisitionResults loaded = (AcquisitionResults)formatter.Deserialize(file);
+
+            Assert.Equal(results.TotalSamples, loaded.TotalSamples);
+            Assert.Equal(results.PreTriggerSamples, loaded.PreTriggerSamples);
+            Assert.Equal(results.TotalTimeS, loaded.TotalTimeS);
+            for (int i = 0; i < results.TotalSamples; i++)
+                Assert.Equal(samples[100 + i], loaded.data[i]);
+            int edge = 0;
+            Assert.True(loaded.FindNextRightEdge(5000, 0xFF, ref edge));
+            Assert.Equal(5500, edge);
+            // The transition table is rebuilt empty, so pre-rendering starts again from chunk 0.
+            Assert.Equal(1.0 / 6, loaded.PreRender());
         }
     }
 }
