@@ -68,18 +68,10 @@ namespace LogicInterfaceNamespace
 
         public void Start()
         {
+            byte[] samples = File.ReadAllBytes(devicePath);
             Stream(delegate(byte[] block, long firstSampleNumber)
             {
-                byte[] samples;
-                try
-                {
-                    samples = File.ReadAllBytes(devicePath);
-                }
-                catch (IOException)
-                {
-                    return false;
-                }
-                if (samples.Length == 0)
+                if (samples.Length == 0 || !File.Exists(devicePath))
                     return false;
 
                 for (int i = 0; i < block.Length; i++)
