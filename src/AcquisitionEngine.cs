@@ -141,11 +141,11 @@ namespace Logic
         /// </summary>
         void logic_OnData(byte[] data)
         {
-            if (!inProgress)
-                return;
-
             lock(threadSync)
             {
+                if (!inProgress)
+                    return;
+
                 bool triggerJustOccured = false;
                 int dataBufferStartIndex = 0;
 
@@ -403,6 +403,10 @@ namespace Logic
             lock (threadSync)
             {
                 Cleanup();
+                // A target that Stop shortened is restored, since no success will restore it.
+                if (numberOfSampleToCollectNeedsRestore)
+                    session.logicSettings.SamplesToCollectPostTrigger = numberOfSamplesToCollectBackup;
+                numberOfSampleToCollectNeedsRestore = false;
                 if (OnError != null)
                     OnError(error);
             }
@@ -483,8 +487,9 @@ namespace Logic
         /// <summary>
         /// Once triggered, Stop does not end the capture at once. It lowers the post-trigger target
         /// to what is already stored, so the next data block meets the target and the normal
-        /// success path builds the results. The old target is saved for restoring. Before the
-        /// trigger there is nothing to keep, so the capture is simply discarded.
+        /// success path builds the results. The old target is saved once for restoring, so a second
+        /// Stop before that block does not save the shortened one. Before the trigger there is
+        /// nothing to keep, so the capture is simply discarded.
         /// </summary>
         public void Stop()
         {
@@ -495,8 +500,9 @@ namespace Logic
 
                 if (triggered)
                 {
+                    if (!numberOfSampleToCollectNeedsRestore)
+                        numberOfSamplesToCollectBackup = session.logicSettings.SamplesToCollectPostTrigger;
                     numberOfSampleToCollectNeedsRestore = true;
-                    numberOfSamplesToCollectBackup = session.logicSettings.SamplesToCollectPostTrigger;
                     int newAmountToCollect = dataChunks.Count * chunkSize - preTriggerByteCount;
                     session.logicSettings.SamplesToCollectPostTrigger = newAmountToCollect;
                 }
@@ -733,8 +739,8 @@ namespace Logic
             orig.Seek(0, SeekOrigin.Begin);
 
             DeflateStream stream = new DeflateStream(orig, CompressionMode.Decompress, true);
-            // A single Read is relied on to fill the whole chunk.
-            stream.Read(cache, 0, chunkSize);
+            // One Read may return less than a chunk, so reads go on until the chunk is full.
+            stream.ReadExactly(cache, 0, chunkSize);
             stream.Close();
         }
     }

@@ -27,7 +27,8 @@ namespace Logic.Tests
 
         public EngineTests()
         {
-            session.logicSettings.SampleRateHz = 10000000;
+            // Blocks of 16384 samples come 164 ms apart, so a test can act between two of them.
+            session.logicSettings.SampleRateHz = 100000;
             session.logicSettings.SamplesToCollectPreTrigger = 5000;
             session.logicSettings.SamplesToCollectPostTrigger = 8000;
             session.trigger[0] = TriggerCondition.RisingEdge;
@@ -136,6 +137,7 @@ namespace Logic.Tests
             engine.Start();
             Assert.True(triggered.WaitOne(wait));
             engine.Stop();
+            engine.Stop();
             Assert.True(succeeded.WaitOne(wait));
 
             AcquisitionResults results = engine.results;
@@ -148,14 +150,18 @@ namespace Logic.Tests
         [Fact]
         public void DeviceErrorEndsAndDiscardsTheCapture()
         {
-            PlugDevice(50000, 50000);
+            // Unplugged after a Stop that shortened the post-trigger target, before the next block.
+            PlugDevice(50000, 10000);
             engine.Init(folder, false, false);
             engine.Start();
+            Assert.True(triggered.WaitOne(wait));
+            engine.Stop();
             File.Delete(Path.Combine(folder, "device.bin"));
 
             Assert.True(failed.WaitOne(wait));
             Assert.False(engine.InProgress);
             Assert.Null(engine.results);
+            Assert.Equal(8000, session.logicSettings.SamplesToCollectPostTrigger);
         }
     }
 }

@@ -10,20 +10,20 @@ namespace Logic.Tests
     public class ResultsTests
     {
         /// <summary>
-        /// Results over the given samples, each 4096-sample chunk deflated alone as the engine does.
+        /// Results over the given samples, each chunk deflated alone as the engine does.
         /// </summary>
-        static AcquisitionResults Results(byte[] samples, int preTriggerSamples, int startingOffset)
+        static AcquisitionResults Results(byte[] samples, int preTriggerSamples, int startingOffset, int chunkSize = 4096)
         {
             List<byte[]> chunks = new List<byte[]>();
-            for (int offset = 0; offset < samples.Length; offset += 4096)
+            for (int offset = 0; offset < samples.Length; offset += chunkSize)
             {
                 MemoryStream mem = new MemoryStream();
                 using (DeflateStream stream = new DeflateStream(mem, CompressionMode.Compress, true))
-                    stream.Write(samples, offset, 4096);
+                    stream.Write(samples, offset, chunkSize);
                 chunks.Add(mem.ToArray());
             }
             int postTriggerSamples = samples.Length - startingOffset - preTriggerSamples;
-            return new AcquisitionResults(1000, postTriggerSamples, preTriggerSamples, chunks, 4096, startingOffset);
+            return new AcquisitionResults(1000, postTriggerSamples, preTriggerSamples, chunks, chunkSize, startingOffset);
         }
 
         static byte[] Samples(int length, int highFrom, int highTo)
@@ -105,6 +105,11 @@ namespace Logic.Tests
             Assert.Equal(5500, edge);
             // The transition table is rebuilt empty, so pre-rendering starts again from chunk 0.
             Assert.Equal(1.0 / 6, loaded.PreRender());
+
+            // A noisy chunk larger than one read of the deflate stream still reads back whole.
+            byte[] noise = new byte[16384];
+            new System.Random(1).NextBytes(noise);
+            Assert.Equal(noise[16383], Results(noise, 0, 0, 16384).data[16383]);
         }
     }
 }
