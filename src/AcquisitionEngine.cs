@@ -146,7 +146,7 @@ namespace Logic
                 if (!inProgress)
                     return;
 
-                bool triggerJustOccured = false;
+                bool triggerJustOccurred = false;
                 int dataBufferStartIndex = 0;
 
                 // The first byte is always tested. After that, only bytes that differ from the one
@@ -183,7 +183,7 @@ namespace Logic
                     //if trigger just occured, compute start index of a possible start chunk
                     if (triggered)
                     {
-                        triggerJustOccured = true;
+                        triggerJustOccurred = true;
 
                         // This runs before the block is saved, so dataChunks.Count is still the
                         // number of chunks stored ahead of this block.
@@ -207,7 +207,7 @@ namespace Logic
                     SaveCompressedData(data);
 
                     //trigger just occured, so update caller on pre-buffer progress.
-                    if (triggerJustOccured)
+                    if (triggerJustOccurred)
                     {
                         // This is the share of the requested pre-trigger window that was available
                         // at the trigger. It is capped at 1 because the rolling buffer can hold up
@@ -274,9 +274,9 @@ namespace Logic
                         // This undoes the shortened post-trigger target that Stop set. The
                         // settings are restored only after the results have used the shortened
                         // value.
-                        if (numberOfSampleToCollectNeedsRestore)
+                        if (numberOfSamplesToCollectNeedsRestore)
                         {
-                            numberOfSampleToCollectNeedsRestore = false;
+                            numberOfSamplesToCollectNeedsRestore = false;
                             session.logicSettings.SamplesToCollectPostTrigger = numberOfSamplesToCollectBackup;
                         }
                     }
@@ -404,9 +404,9 @@ namespace Logic
             {
                 Cleanup();
                 // A target that Stop shortened is restored, since no success will restore it.
-                if (numberOfSampleToCollectNeedsRestore)
+                if (numberOfSamplesToCollectNeedsRestore)
                     session.logicSettings.SamplesToCollectPostTrigger = numberOfSamplesToCollectBackup;
-                numberOfSampleToCollectNeedsRestore = false;
+                numberOfSamplesToCollectNeedsRestore = false;
                 if (OnError != null)
                     OnError(error);
             }
@@ -482,7 +482,7 @@ namespace Logic
             }
         }
 
-        bool numberOfSampleToCollectNeedsRestore = false;
+        bool numberOfSamplesToCollectNeedsRestore = false;
         int numberOfSamplesToCollectBackup;
         /// <summary>
         /// Once triggered, Stop does not end the capture at once. It lowers the post-trigger target
@@ -500,9 +500,9 @@ namespace Logic
 
                 if (triggered)
                 {
-                    if (!numberOfSampleToCollectNeedsRestore)
+                    if (!numberOfSamplesToCollectNeedsRestore)
                         numberOfSamplesToCollectBackup = session.logicSettings.SamplesToCollectPostTrigger;
-                    numberOfSampleToCollectNeedsRestore = true;
+                    numberOfSamplesToCollectNeedsRestore = true;
                     int newAmountToCollect = dataChunks.Count * chunkSize - preTriggerByteCount;
                     session.logicSettings.SamplesToCollectPostTrigger = newAmountToCollect;
                 }
@@ -544,9 +544,9 @@ namespace Logic
     [Serializable()]
     public class TransitionData
     {
-        private int transtionChunkSize = 4096;
+        private int transitionChunkSize = 4096;
 
-        private byte[] transtionChunks;
+        private byte[] transitionChunks;
         private byte[] lastBytes;
         private byte[] transitionChunksValid;
         private CompressedDataSource data;
@@ -554,7 +554,7 @@ namespace Logic
         private int length;
         private int preRenderProgress;
 
-        public int ChunkSize { get { return transtionChunkSize; } }
+        public int ChunkSize { get { return transitionChunkSize; } }
         public int Length { get { return length; } }
 
 
@@ -562,13 +562,13 @@ namespace Logic
         {
             data = _data;
             // The chunk count rounds up so that a partial last chunk still gets an entry.
-            int numChunks = data.Length / transtionChunkSize;
-            if (data.Length % transtionChunkSize != 0)
+            int numChunks = data.Length / transitionChunkSize;
+            if (data.Length % transitionChunkSize != 0)
                 numChunks++;
 
             length = numChunks;
 
-            transtionChunks = new byte[numChunks];
+            transitionChunks = new byte[numChunks];
             transitionChunksValid = new byte[numChunks];
             lastBytes = new byte[numChunks];
 
@@ -585,7 +585,7 @@ namespace Logic
                 if (transitionChunksValid[index] == 0)
                     ComputeChunk(index);
 
-                return transtionChunks[index];
+                return transitionChunks[index];
             }
         }
 
@@ -608,8 +608,8 @@ namespace Logic
 
         void ComputeChunk(int index)
         {
-            int startIndex = index * transtionChunkSize;
-            int stopIndex = startIndex + transtionChunkSize;
+            int startIndex = index * transitionChunkSize;
+            int stopIndex = startIndex + transitionChunkSize;
             // The last chunk is clamped so that data[stopIndex] stays in range.
             if (stopIndex >= data.Length)
                 stopIndex = data.Length - 1;
@@ -639,7 +639,7 @@ namespace Logic
 
             byteResult |= (lastByte ^ nextByte);
 
-            transtionChunks[index] = (byte)byteResult;
+            transitionChunks[index] = (byte)byteResult;
             transitionChunksValid[index] = 1;
             lastBytes[index] = data[stopIndex - 1];
         }
