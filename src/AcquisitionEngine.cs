@@ -939,11 +939,10 @@ namespace Logic
             int startingChunk = startingIndex / chunkSize;
             int startingByte = data[startingIndex];
 
-            // This is the index of the last sample in the starting chunk, not a byte value.
-            int lastByte = ((startingChunk + 1) * chunkSize) - 1;
+            int lastIndexOfChunk = ((startingChunk + 1) * chunkSize) - 1;
 
             //Check rest of current chunk   
-            if (CheckRegionForRightEdge(startingByte, startingIndex, lastByte, mask, ref rightEdgeIndex))
+            if (CheckRegionForRightEdge(startingByte, startingIndex, lastIndexOfChunk, mask, ref rightEdgeIndex))
             {
                 return true;
             }
