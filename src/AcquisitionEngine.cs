@@ -1,7 +1,6 @@
 using System;
 using System.Collections.Generic;
 using LogicInterfaceNamespace;
-using System.Runtime.CompilerServices;
 using System.IO;
 using System.IO.Compression;
 using System.Runtime.Serialization;
@@ -212,7 +211,7 @@ namespace Logic
                         // This is the share of the requested pre-trigger window that was available
                         // at the trigger. It is capped at 1 because the rolling buffer can hold up
                         // to one extra chunk.
-                        double percent = (double)preTriggerByteCount / (double)session.logicSettings.SamplesToCollectPreTrigger;
+                        double percent = (double)preTriggerByteCount / session.logicSettings.SamplesToCollectPreTrigger;
 
                         if (percent > 1.0)
                             percent = 1.0;
@@ -283,7 +282,7 @@ namespace Logic
                     else
                     {
                         if (OnProgress != null)
-                            OnProgress((double)dataSamplesSaved / (double)session.logicSettings.SamplesToCollectPostTrigger);
+                            OnProgress((double)dataSamplesSaved / session.logicSettings.SamplesToCollectPostTrigger);
                     }
                 }
             }
@@ -603,7 +602,7 @@ namespace Logic
                 preRenderProgress++;
             }
 
-            return (double)preRenderProgress / (double)length;
+            return (double)preRenderProgress / length;
         }
 
         void ComputeChunk(int index)
@@ -710,9 +709,7 @@ namespace Logic
                 // chunk, not the logical one.
                 if (index / chunkSize != cacheIndex)
                     UpdateCache(index);
-                byte result = cache[index % chunkSize];
-                
-                return result;
+                return cache[index % chunkSize];
             }
         }
 
@@ -769,9 +766,9 @@ namespace Logic
 
             // The times are derived values, so they are recomputed here rather than stored. A
             // sample rate of 0 gives infinity or NaN.
-            totalTime = (double)totalSamples / (double)sampleRateHz;
-            postTriggerTime = (double)postTriggerSamples / (double)sampleRateHz;
-            preTriggerTime = (double)preTriggerSamples / (double)sampleRateHz;
+            totalTime = (double)totalSamples / sampleRateHz;
+            postTriggerTime = (double)postTriggerSamples / sampleRateHz;
+            preTriggerTime = (double)preTriggerSamples / sampleRateHz;
 
             data = new CompressedDataSource(dataChunks, chunkSize, startingOffset, totalSamples);
 
@@ -786,9 +783,9 @@ namespace Logic
             preTriggerSamples = (int)info.GetValue("preTriggerSamples", typeof(int));
             totalSamples = preTriggerSamples + postTriggerSamples;
 
-            totalTime = (double)totalSamples / (double)sampleRateHz;
-            postTriggerTime = (double)postTriggerSamples / (double)sampleRateHz;
-            preTriggerTime = (double)preTriggerSamples / (double)sampleRateHz;
+            totalTime = (double)totalSamples / sampleRateHz;
+            postTriggerTime = (double)postTriggerSamples / sampleRateHz;
+            preTriggerTime = (double)preTriggerSamples / sampleRateHz;
 
             // The transition table is not serialized. It is rebuilt empty and fills in lazily
             // again.
